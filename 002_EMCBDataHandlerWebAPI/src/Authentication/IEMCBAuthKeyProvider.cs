@@ -1,0 +1,7 @@
+namespace EMCBDataHandler.Web.API.Authentication
+{
+    public interface IEMCBAuthKeyProvider
+    {
+        byte[] GetSecret(string apiKey);
+    }
+}
