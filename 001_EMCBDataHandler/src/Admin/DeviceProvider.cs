@@ -45,7 +45,7 @@ namespace EMCBDataHandler.Admin
                     // never ends the whole stream.
                     try
                     {
-                        string subscriptionKey = await Configurator.GetDallatiaDeveloperSubscriptionKeyAsync();
+                        string subscriptionKey = await Configurator.GetEatonDeveloperSubscriptionKeyAsync();
                         EMPlatform query = new EMPlatform(Configurator);
                         string userID = customerCredential.UserID;
                         string password = customerCredential.Password;
