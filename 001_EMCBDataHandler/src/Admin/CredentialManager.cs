@@ -17,7 +17,7 @@ namespace EMCBDataHandler.Admin
 
         public async Task<string> AddAsync(string name, string dataSetID, string userID, string secret)
         {
-            long id = await CredentialStore.AddAsync(name, dataSetID, userID, secret);
+            long id = await CredentialStore.AddAsync(name, userID, dataSetID, secret);
             return id.ToString();
         }
 
