@@ -166,6 +166,7 @@ namespace EMCBDataHandler
 
                         try
                         {
+                            DebugLogger.Log(eventData);
                             byte[] rawData = eventData.Body.Array;
 
                             if (rawData != null)

@@ -73,8 +73,8 @@ namespace EMCBDataHandler
             await store.AddAsync("Azure Client Secret", string.Empty);
             await store.AddAsync("Azure Tenant ID", string.Empty);
             await store.AddAsync("Azure Token URL", "https://login.microsoftonline.com/{TenantID}/oauth2/v2.0/token");
-            await store.AddAsync("Data File Name", "{Agent}-{DataType}.{Timestamp:yyyyMMddTHHmmss}.{Extension}");
-            await store.AddAsync("Data Folder Path", @"DataFiles\{DataSet}-EMCB-{Credential}\{DataCategory}");
+            await store.AddAsync("Data File Name", "{agentID}-{dataType}.{timestamp:yyyyMMddTHHmmss}.{extension}");
+            await store.AddAsync("Data Folder Path", "DataFiles/{networkID}-EMCB-{name}/{dataCategory}");
             await store.AddAsync("Eaton Developer Subscription Key", string.Empty);
             await store.AddAsync("Event Hub Consumer Group", string.Empty);
             await store.AddAsync("IoT Hub Owner Connection String", string.Empty);

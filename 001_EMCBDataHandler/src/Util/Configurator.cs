@@ -273,10 +273,10 @@ namespace EMCBDataHandler.Util
                     string argName = match.Groups["arg"].Value;
 
                     // Specifically handle any requests for a substitution group that
-                    // does not match a parameter name, e.g., {Z}, by leaving it
-                    // exactly as provided.
+                    // does not match a parameter name, e.g., {Z}, by escaping its braces so
+                    // that it comes out exactly as provided.
                     if (!lazyLookup.Value.TryGetValue(argName, out int argIndex))
-                        return match.Value;
+                        return match.Value.Replace("{", "{{").Replace("}", "}}");
 
                     if (!match.Groups["fmt"].Success)
                         return $"{{{argIndex}}}";
