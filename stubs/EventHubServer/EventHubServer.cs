@@ -171,52 +171,55 @@ namespace EventHubStandIn
             }
 
             /// <summary>
-            /// The index of the first event that the receiver's selector filter asks for, e.g.
-            /// "amqp.annotation.x-opt-offset > 120" or "amqp.annotation.x-opt-sequence-number >= 4".
+            /// Which events a receiver's selector filter asks for, e.g. "amqp.annotation.x-opt-offset > 120",
+            /// "amqp.annotation.x-opt-sequence-number >= 4" or "amqp.annotation.x-opt-offset > @latest".
             /// </summary>
-            public int FindStart(string filter)
+            public Func<Event, bool> Select(string filter)
             {
                 Match match = Regex.Match(filter ?? "", @"amqp\.annotation\.(?<field>x-opt-offset|x-opt-sequence-number|x-opt-enqueued-time)\s*(?<op>>=|>)\s*'?(?<value>[^']*)'?");
 
-                lock (m_events)
+                if (!match.Success)
+                    return _ => true;
+
+                string value = match.Groups["value"].Value.Trim();
+
+                if (value == "@latest")
                 {
-                    if (!match.Success)
-                        return 0;
-
-                    string value = match.Groups["value"].Value.Trim();
-
-                    if (value == "@latest")
-                        return m_events.Count;
-
-                    long bound = long.Parse(value);
-                    bool inclusive = match.Groups["op"].Value == ">=";
-                    int index = m_events.FindIndex(queued =>
+                    lock (m_events)
                     {
-                        long position = match.Groups["field"].Value switch
-                        {
-                            "x-opt-offset" => long.Parse(queued.Offset),
-                            "x-opt-sequence-number" => queued.SequenceNumber,
-                            _ => new DateTimeOffset(queued.EnqueuedTime).ToUnixTimeMilliseconds()
-                        };
-
-                        return inclusive ? position >= bound : position > bound;
-                    });
-
-                    return index < 0 ? m_events.Count : index;
+                        long next = m_events.Count;
+                        return queued => queued.SequenceNumber >= next;
+                    }
                 }
+
+                long bound = long.Parse(value);
+                bool inclusive = match.Groups["op"].Value == ">=";
+                string field = match.Groups["field"].Value;
+
+                return queued =>
+                {
+                    long position = field switch
+                    {
+                        "x-opt-offset" => long.Parse(queued.Offset),
+                        "x-opt-sequence-number" => queued.SequenceNumber,
+                        _ => new DateTimeOffset(queued.EnqueuedTime).ToUnixTimeMilliseconds()
+                    };
+
+                    return inclusive ? position >= bound : position > bound;
+                };
             }
 
             /// <summary>
             /// The event at the index, waiting up to a second for it to arrive; null when none came.
             /// </summary>
-            public async Task<Message> GetAsync(int index)
+            public async Task<Event> GetAsync(int index)
             {
                 Task appended;
 
                 lock (m_events)
                 {
                     if (index < m_events.Count)
-                        return m_events[index].ToMessage();
+                        return m_events[index];
 
                     appended = m_appended.Task;
                 }
@@ -224,7 +227,7 @@ namespace EventHubStandIn
                 await Task.WhenAny(appended, Task.Delay(1000));
 
                 lock (m_events)
-                    return index < m_events.Count ? m_events[index].ToMessage() : null;
+                    return index < m_events.Count ? m_events[index] : null;
             }
         }
 
@@ -312,32 +315,36 @@ namespace EventHubStandIn
 
                 object filter = source.FilterSet?[SelectorFilter];
                 string expression = filter is DescribedValue described ? described.Value as string : filter as string;
-                PartitionSource messageSource = new(partition, partition.FindStart(expression));
+                PartitionSource messageSource = new(partition, partition.Select(expression));
                 attachContext.Complete(new SourceLinkEndpoint(messageSource, attachContext.Link), 0);
             }
         }
 
-        // Sends one receiver the events of its partition in order, from its start position on.
+        // Sends one receiver the events of its partition in order, those its filter selects.
         private sealed class PartitionSource : IMessageSource
         {
             private readonly Partition m_partition;
+            private readonly Func<Event, bool> m_selects;
             private int m_next;
 
-            public PartitionSource(Partition partition, int start)
+            public PartitionSource(Partition partition, Func<Event, bool> selects)
             {
                 m_partition = partition;
-                m_next = start;
+                m_selects = selects;
             }
 
             public async Task<ReceiveContext> GetMessageAsync(ListenerLink link)
             {
-                Message message = await m_partition.GetAsync(m_next);
+                Event next = await m_partition.GetAsync(m_next);
 
-                if (message is null)
+                while (next is not null && !m_selects(next))
+                    next = await m_partition.GetAsync(++m_next);
+
+                if (next is null)
                     return null;
 
                 m_next++;
-                return new ReceiveContext(link, message);
+                return new ReceiveContext(link, next.ToMessage());
             }
 
             public void DisposeMessage(ReceiveContext receiveContext, DispositionContext dispositionContext) => dispositionContext.Complete();
