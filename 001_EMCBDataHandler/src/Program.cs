@@ -72,10 +72,11 @@ namespace EMCBDataHandler
             await store.AddAsync("Azure Client ID", string.Empty);
             await store.AddAsync("Azure Client Secret", string.Empty);
             await store.AddAsync("Azure Tenant ID", string.Empty);
-            await store.AddAsync("Azure Token URL", "https://login.microsoftonline.com/{TenantID}/oauth2/v2.0/token");
+            await store.AddAsync("Azure Token URL", "https://login.microsoftonline.com/{tenantID}/oauth2/v2.0/token");
             await store.AddAsync("Data File Name", "{agentID}-{dataType}.{timestamp:yyyyMMddTHHmmss}.{extension}");
             await store.AddAsync("Data Folder Path", "DataFiles/{networkID}-EMCB-{name}/{dataCategory}");
             await store.AddAsync("Eaton Developer Subscription Key", string.Empty);
+            await store.AddAsync("EM Platform URL", "https://api.developer.eatonem.com");
             await store.AddAsync("Event Hub Consumer Group", string.Empty);
             await store.AddAsync("IoT Hub Owner Connection String", string.Empty);
             await store.AddAsync("Receiver Max Message Count", "100");

@@ -95,6 +95,23 @@ namespace EMCBDataHandler.Tests
         }
 
         [Fact]
+        public async Task DevicesPageListsTheDevicesOfEveryCredentialThatSignsIn()
+        {
+            using TestDatabase database = new();
+            using AdminSite site = new(database);
+            await using PlatformStandIn platform = await PlatformStandIn.StartAsync(database, site.Settings);
+            await site.Credentials.AddAsync("SiteA", "a@example.com", "DS-A", "pw-a");
+            await site.Credentials.AddAsync("Wrong", "b@example.com", "DS-B", "not-pw-b");
+            await site.Credentials.AddAsync("SiteB", "b@example.com", "DS-B", "pw-b");
+
+            string page = await site.Client.GetStringAsync("/Devices");
+
+            Assert.Contains("<td>device-of-agent-1</td><td>agent-1</td><td>EMCB</td><td>SKU-1</td>", page);
+            Assert.Contains("<td>device-of-agent-2</td>", page);
+            Assert.Single(page.Split("<td>device-of-agent-3</td>")[1..]);
+        }
+
+        [Fact]
         public async Task StylesheetIsServedFromTheEmbeddedResources()
         {
             using TestDatabase database = new();

@@ -27,8 +27,7 @@ namespace EMCBDataHandler.Admin
 
         private async IAsyncEnumerable<Device> GetDevices()
         {
-            string tenantID = await Configurator.GetAzureTenantIDAsync();
-            string tokenURL = $"https://login.microsoftonline.com/{tenantID}/oauth2/v2.0/token";
+            string tokenURL = await Configurator.GetAzureTokenURLAsync();
             string clientID = await Configurator.GetAzureClientIDAsync();
             string clientSecret = await Configurator.GetAzureClientSecretAsync();
 

@@ -41,9 +41,10 @@ namespace EMCBDataHandler.Query
             // Read on every call, so a changed subscription key applies on the next request
             // without a restart.
             var subscriptionKey = await Configurator.GetEatonDeveloperSubscriptionKeyAsync(cancellationToken);
+            var platformURL = await Configurator.GetEMPlatformURLAsync(cancellationToken);
 
             using var httpClient = new HttpClient();
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.developer.eatonem.com/platform/v4/devices");
+            using var request = new HttpRequestMessage(HttpMethod.Get, $"{platformURL.TrimEnd('/')}/platform/v4/devices");
 
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.ID);
             // The platform needs both the bearer token and the subscription key header; either

@@ -22,6 +22,11 @@ namespace EMCBDataHandler.Util
         public const string EatonDeveloperSubscriptionKey = "Eaton Developer Subscription Key";
 
         /// <summary>
+        /// Application setting name for the EM Platform API's base URL.
+        /// </summary>
+        public const string EMPlatformURL = "EM Platform URL";
+
+        /// <summary>
         /// Application setting name for the Azure client identifier.
         /// </summary>
         public const string AzureClientID = "Azure Client ID";
@@ -205,6 +210,15 @@ namespace EMCBDataHandler.Util
         public async Task<string> GetEatonDeveloperSubscriptionKeyAsync(CancellationToken cancellationToken = default)
         {
             return await Store.GetAsync(EatonDeveloperSubscriptionKey, cancellationToken) ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Gets the EM Platform URL setting, asynchronously.
+        /// </summary>
+        /// <param name="cancellationToken">The cancellation token.</param>
+        public async Task<string> GetEMPlatformURLAsync(CancellationToken cancellationToken = default)
+        {
+            return await Store.GetAsync(EMPlatformURL, cancellationToken) ?? string.Empty;
         }
 
         /// <summary>
