@@ -19,7 +19,6 @@ namespace EMCBDataHandler.Web.API.Logging
         {
             using (var requestBody = new MemoryStream())
             using (var responseBody = new MemoryStream())
-            using (var errorBody = new MemoryStream())
             {
                 context.Request.Body.CopyTo(requestBody);
                 context.Request.Body = requestBody;
@@ -41,7 +40,7 @@ namespace EMCBDataHandler.Web.API.Logging
                     context.Response.StatusCode = 500;
                     context.Response.ReasonPhrase = "Internal Server Error";
 
-                    context.Response.Body = errorBody;
+                    context.Response.Body = responseBody;
                     await context.Response.WriteAsync($"{ex}");
                 }
 

@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace EMCBDataHandler.Web.API.Tests
+{
+    /// <summary>
+    /// Sends requests to the API on a loopback port, signed the way an EMCB signs them.
+    /// </summary>
+    public sealed class SignedClient : IDisposable
+    {
+        public SignedClient()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            URL = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+        }
+
+        public string URL { get; }
+        public HttpClient Client { get; } = new HttpClient();
+
+        public static string Sign(string payload, string secret)
+        {
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload)));
+        }
+
+        /// <summary>
+        /// Signs "METHOD\nContent-Type\nyyyyMMddTHHmmssZ\npath\n\nbody" with the secret, unless an
+        /// authorization header is given.
+        /// </summary>
+        public Task<HttpResponseMessage> SendAsync(string method, string path, string body, string apiKey = "key-1", string secret = "secret-1", string date = "20240102T030405Z", string authorization = null)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), URL.TrimEnd('/') + path)
+            {
+                Content = new StringContent(body, Encoding.UTF8, "application/json")
+            };
+
+            string payload = $"{method}\n{request.Content.Headers.ContentType}\n{date}\n{path}\n\n{body}";
+
+            if (date != null)
+                request.Headers.TryAddWithoutValidation("Date", date);
+
+            request.Headers.TryAddWithoutValidation("Authorization", authorization ?? $"EMCB {apiKey}:{Sign(payload, secret)}");
+            return Client.SendAsync(request);
+        }
+
+        public void Dispose() => Client.Dispose();
+    }
+}
