@@ -12,6 +12,7 @@ namespace System.Security.Cryptography
         LocalMachine
     }
 
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public static class ProtectedData
     {
         private const int KeySize = 32;
