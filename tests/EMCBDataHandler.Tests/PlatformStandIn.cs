@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Tasks;
 using EMCBDataHandler.Util;
@@ -18,24 +16,19 @@ namespace EMCBDataHandler.Tests
     {
         private readonly string m_dataFile;
 
-        private PlatformStandIn(TestDatabase database, WebApplication app, int port)
+        private PlatformStandIn(string dataFile, WebApplication app)
         {
-            m_dataFile = Path.Combine(database.Folder, "platform.json");
+            m_dataFile = dataFile;
             App = app;
-            Port = port;
         }
 
         public WebApplication App { get; }
-        public int Port { get; }
 
         public static async Task<PlatformStandIn> StartAsync(TestDatabase database, ConfigurationStore settings)
         {
-            TcpListener probe = new(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            PlatformStandIn standIn = new(database, EMPlatformServer.Create(port, Path.Combine(database.Folder, "platform.json")), port);
+            int port = TestDatabase.FreePort();
+            string dataFile = Path.Combine(database.Folder, "platform.json");
+            PlatformStandIn standIn = new(dataFile, EMPlatformServer.Create(port, dataFile));
             standIn.Write(60, ("a@example.com", "pw-a", new[] { "agent-1", "agent-2" }), ("b@example.com", "pw-b", new[] { "agent-3" }));
             await standIn.App.StartAsync();
 

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using EMCBDataHandler.Util;
 using EventHubStandIn;
@@ -24,11 +22,7 @@ namespace EMCBDataHandler.Tests
             DataFolder = Path.Combine(database.Folder, "DataFiles");
             Directory.CreateDirectory(MessageFolder);
 
-            TcpListener probe = new(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
+            Port = TestDatabase.FreePort();
             Server = new EventHubServer(Port, MessageFolder);
             Settings = new ConfigurationStore(database.CreateConnection);
             Credentials = new CredentialStore(database.CreateConnection);

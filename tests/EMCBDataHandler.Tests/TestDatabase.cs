@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
 
 namespace EMCBDataHandler.Tests
@@ -16,6 +18,18 @@ namespace EMCBDataHandler.Tests
         }
 
         public string Folder { get; }
+
+        /// <summary>
+        /// A loopback port that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public SqliteConnection CreateConnection() => new("Data Source=" + Path.Combine(Folder, "test.db") + ";Pooling=False");
 

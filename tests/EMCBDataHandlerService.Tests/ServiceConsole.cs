@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 
 namespace EMCBDataHandler.Service.Tests
@@ -26,10 +24,7 @@ namespace EMCBDataHandler.Service.Tests
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(file => file.EndsWith(".dll") || file.Contains("EMCBDataHandlerService.exe")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            RemotingPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            RemotingPort = EMCBDataHandler.Web.API.Tests.SignedClient.FreePort();
 
             File.WriteAllText(SettingsFile,
                 "<configuration><categorizedSettings>" +

@@ -16,10 +16,19 @@ namespace EMCBDataHandler.Web.API.Tests
     {
         public SignedClient()
         {
+            URL = $"http://localhost:{FreePort()}/";
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            URL = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
         }
 
         public string URL { get; }
