@@ -79,10 +79,12 @@ namespace EMCBDataHandler
                     throw new InvalidOperationException("Unable to start AMQP reader because it is already running.");
                 }
 
+                EventHubClient eventHubClient = null;
+
                 try
                 {
                     string connectionString = await Configurator.GetServiceBusEndpointConnectionStringAsync(cancellationToken);
-                    EventHubClient eventHubClient = EventHubClient.CreateFromConnectionString(connectionString);
+                    eventHubClient = EventHubClient.CreateFromConnectionString(connectionString);
 
                     // Get list of partition IDs for the EventHub.
                     EventHubRuntimeInformation eventHubInfo = await eventHubClient.GetRuntimeInformationAsync();
@@ -100,6 +102,9 @@ namespace EMCBDataHandler
                 }
                 finally
                 {
+                    // The client's connection is closed with the run, so each run opens its own.
+                    await (eventHubClient?.CloseAsync() ?? Task.CompletedTask);
+
                     // The delegate is cleared before the task is completed. Anyone released by
                     // StopAsync then already sees IsRunning as false and may start a new run.
                     Interlocked.Exchange(ref m_cancel, null);
@@ -147,62 +152,72 @@ namespace EMCBDataHandler
             PartitionReceiver receiver = eventHubClient.CreateReceiver(consumerGroup, partitionID, eventPosition);
             int maxMessageCount = await Configurator.GetReceiverMaxMessageCountAsync(cancellationToken);
 
-            while (!cancellationToken.IsCancellationRequested)
+            // The receiver is closed however the loop ends, so no link stays open after the run.
+            try
             {
-                try
+                while (!cancellationToken.IsCancellationRequested)
                 {
-                    // This waits at most one second, so cancellation is noticed about once a
-                    // second even when the partition is idle. A null batch means nothing arrived
-                    // in that time.
-                    IEnumerable<EventData> eventDataBatch = await receiver.ReceiveAsync(maxMessageCount, TimeSpan.FromSeconds(1d));
-
-                    if (eventDataBatch is null)
-                        continue;
-
-                    foreach (EventData eventData in eventDataBatch)
+                    try
                     {
-                        if (cancellationToken.IsCancellationRequested)
-                            break;
+                        // This waits at most one second, so cancellation is noticed about once a
+                        // second even when the partition is idle. A null batch means nothing arrived
+                        // in that time.
+                        IEnumerable<EventData> eventDataBatch = await receiver.ReceiveAsync(maxMessageCount, TimeSpan.FromSeconds(1d));
 
-                        try
+                        if (eventDataBatch is null)
+                            continue;
+
+                        foreach (EventData eventData in eventDataBatch)
                         {
-                            DebugLogger.Log(eventData);
-                            byte[] rawData = eventData.Body.Array;
+                            if (cancellationToken.IsCancellationRequested)
+                                break;
 
-                            if (rawData != null)
+                            try
                             {
-                                string data = Encoding.UTF8.GetString(rawData);
-                                // ParseAsync reports its own failures rather than throwing them,
-                                // so the checkpoint below still advances past a malformed message.
-                                await ParseAsync(data, cancellationToken);
+                                DebugLogger.Log(eventData);
+                                byte[] rawData = eventData.Body.Array;
 
-                                // The checkpoint is written only after the message was handed on.
-                                // A stop between the two steps replays that message on the next
-                                // run.
-                                if (eventData.SystemProperties["x-opt-offset"].ToString() is string newOffset)
-                                    await CheckpointAsync(partitionID, newOffset, cancellationToken);
+                                if (rawData != null)
+                                {
+                                    string data = Encoding.UTF8.GetString(rawData);
+                                    // ParseAsync reports its own failures rather than throwing them,
+                                    // so the checkpoint below still advances past a malformed message.
+                                    await ParseAsync(data, cancellationToken);
+
+                                    // The checkpoint is written only after the message was handed on.
+                                    // A stop between the two steps replays that message on the next
+                                    // run.
+                                    if (eventData.SystemProperties["x-opt-offset"].ToString() is string newOffset)
+                                        await CheckpointAsync(partitionID, newOffset, cancellationToken);
+                                }
+                            }
+                            catch (OperationCanceledException)
+                            {
+                                // Cancellation is rethrown so the loop ends and RunAsync's WhenAll
+                                // completes. Any other failure skips just this message.
+                                throw;
+                            }
+                            catch
+                            {
                             }
                         }
-                        catch (OperationCanceledException)
-                        {
-                            // Cancellation is rethrown so the loop ends and RunAsync's WhenAll
-                            // completes. Any other failure skips just this message.
-                            throw;
-                        }
-                        catch
-                        {
-                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        // Same rule for the whole batch: only cancellation leaves the loop, and any
+                        // other error is reported and the receive retried a second later.
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine($"AMQPReader: receiving from partition {partitionID} failed: {ex.Message}");
+                        await Task.Delay(TimeSpan.FromSeconds(1d), cancellationToken);
                     }
                 }
-                catch (OperationCanceledException)
-                {
-                    // Same rule for the whole batch: only cancellation leaves the loop, and any
-                    // other error retries the receive.
-                    throw;
-                }
-                catch
-                {
-                }
+            }
+            finally
+            {
+                await receiver.CloseAsync();
             }
         }
 
@@ -215,7 +230,7 @@ namespace EMCBDataHandler
         {
             try
             {
-                JsonDocument messageDoc = JsonDocument.Parse(message);
+                using JsonDocument messageDoc = JsonDocument.Parse(message);
                 JsonElement root = messageDoc.RootElement;
 
                 // Parse agent ID.

@@ -3,7 +3,9 @@
 // UseDevelopmentEmulator=true. It keeps one event hub whose partitions hold events in order, each with
 // an offset, a sequence number and an enqueued time; it takes the events from a folder (each file one
 // event body, dealt to the partitions round robin, new files picked up while it runs) and pushes new
-// events to receivers that still have credit. Nothing is kept when it stops.
+// events to receivers that still have credit. Its one consumer group is "$Default", as on a new event
+// hub; a receiver of any other is refused. It counts the receivers that asked to attach and the
+// connections that carry receivers and are still open. Nothing is kept when it stops.
 //
 // Usage: EventHubServer <port> <folder> [partition count, default 2]
 using System;
@@ -26,8 +28,10 @@ namespace EventHubStandIn
         private readonly ContainerHost m_host;
         private readonly Partition[] m_partitions;
         private readonly HashSet<string> m_seenFiles = new();
+        private readonly HashSet<Connection> m_connections = new();
         private readonly Timer m_folderTimer;
         private int m_nextPartition;
+        private int m_receiverAttaches;
 
         public EventHubServer(int port, string folder, int partitionCount = 2)
         {
@@ -45,6 +49,19 @@ namespace EventHubStandIn
         }
 
         public string Folder { get; }
+
+        /// <summary>Receivers that asked to attach, refused ones included.</summary>
+        public int ReceiverAttaches => Volatile.Read(ref m_receiverAttaches);
+
+        /// <summary>Connections that carried a receiver and are not closed yet.</summary>
+        public int OpenConnections
+        {
+            get
+            {
+                lock (m_connections)
+                    return m_connections.Count;
+            }
+        }
 
         public static void Main(string[] args)
         {
@@ -99,6 +116,15 @@ namespace EventHubStandIn
         }
 
         private Partition FindPartition(string id) => m_partitions.FirstOrDefault(partition => partition.ID == id);
+
+        private void Track(Connection connection)
+        {
+            lock (m_connections)
+            {
+                if (m_connections.Add(connection))
+                    connection.AddClosedCallback((_, _) => { lock (m_connections) m_connections.Remove(connection); });
+            }
+        }
 
         // Answers the management READ requests for the event hub and for one partition.
         private (int, object) Read(Message request)
@@ -304,12 +330,17 @@ namespace EventHubStandIn
             public void Process(AttachContext attachContext)
             {
                 Source source = attachContext.Attach.Source as Source;
-                Match address = Regex.Match(source?.Address ?? "", "^/?[^/]+/ConsumerGroups/[^/]+/Partitions/(?<id>[^/]+)$", RegexOptions.IgnoreCase);
-                Partition partition = address.Success ? m_server.FindPartition(address.Groups["id"].Value) : null;
+                Match address = Regex.Match(source?.Address ?? "", "^/?[^/]+/ConsumerGroups/(?<group>[^/]+)/Partitions/(?<id>[^/]+)$", RegexOptions.IgnoreCase);
+                Partition partition = address.Success && address.Groups["group"].Value.Equals("$Default", StringComparison.OrdinalIgnoreCase)
+                    ? m_server.FindPartition(address.Groups["id"].Value)
+                    : null;
+
+                Interlocked.Increment(ref m_server.m_receiverAttaches);
+                m_server.Track(attachContext.Link.Session.Connection);
 
                 if (attachContext.Link.Role || partition is null)
                 {
-                    attachContext.Complete(new Error(ErrorCode.NotFound) { Description = $"No partition at '{source?.Address}'." });
+                    attachContext.Complete(new Error(ErrorCode.NotFound) { Description = $"The messaging entity '{source?.Address}' could not be found." });
                     return;
                 }
 

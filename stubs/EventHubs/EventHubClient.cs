@@ -1,10 +1,12 @@
 // Stand-in for the Microsoft.Azure.EventHubs members that AMQPReader calls. That package is not
-// served, so each member hands its work on to the served Azure.Messaging.EventHubs client.
+// served, so each member hands its work on to the served Azure.Messaging.EventHubs client. As in the
+// real package, a client owns one connection that its receivers share, and closing it closes them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Azure.Messaging.EventHubs;
 using Azure.Messaging.EventHubs.Producer;
 
 namespace Microsoft.Azure.EventHubs
@@ -13,10 +15,10 @@ namespace Microsoft.Azure.EventHubs
     {
         private EventHubClient(string connectionString)
         {
-            ConnectionString = connectionString;
+            Connection = new EventHubConnection(connectionString);
         }
 
-        internal string ConnectionString { get; }
+        internal EventHubConnection Connection { get; }
 
         public static EventHubClient CreateFromConnectionString(string connectionString)
         {
@@ -28,12 +30,14 @@ namespace Microsoft.Azure.EventHubs
 
         public async Task<EventHubRuntimeInformation> GetRuntimeInformationAsync()
         {
-            await using EventHubProducerClient client = new(ConnectionString);
+            await using EventHubProducerClient client = new(Connection);
             return new EventHubRuntimeInformation { PartitionIds = await client.GetPartitionIdsAsync() };
         }
 
         public PartitionReceiver CreateReceiver(string consumerGroupName, string partitionId, EventPosition eventPosition) =>
-            new(new global::Azure.Messaging.EventHubs.Primitives.PartitionReceiver(consumerGroupName, partitionId, eventPosition.Position, ConnectionString));
+            new(new global::Azure.Messaging.EventHubs.Primitives.PartitionReceiver(consumerGroupName, partitionId, eventPosition.Position, Connection));
+
+        public Task CloseAsync() => Connection.CloseAsync();
     }
 
     public class EventHubRuntimeInformation
@@ -76,6 +80,8 @@ namespace Microsoft.Azure.EventHubs
 
             return batch.Count > 0 ? batch : null;
         }
+
+        public Task CloseAsync() => m_receiver.CloseAsync();
     }
 
     public class EventData

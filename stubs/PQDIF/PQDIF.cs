@@ -223,6 +223,9 @@ namespace Gemstone.PQDIF.Logical
                 }
             }
 
+            // Where the record's header links: to the next record, or, for the last one, to none.
+            m_writer.WriteLine(lastRecord ? "Next record: none" : "Next record: follows");
+
             if (lastRecord)
                 m_writer.Flush();
         }

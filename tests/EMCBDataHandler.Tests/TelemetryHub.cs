@@ -74,6 +74,18 @@ namespace EMCBDataHandler.Tests
             return File.ReadAllText(Assert.Single(Directory.GetFiles(folderPath, pattern)));
         }
 
+        /// <summary>
+        /// Waits up to 5 seconds for the stand-in to see every connection that carried a receiver
+        /// closed, and returns how many are still open.
+        /// </summary>
+        public async Task<int> OpenConnectionsAfterStopAsync()
+        {
+            for (int i = 0; i < 50 && Server.OpenConnections > 0; i++)
+                await Task.Delay(100);
+
+            return Server.OpenConnections;
+        }
+
         public void Dispose() => Server.Dispose();
     }
 }

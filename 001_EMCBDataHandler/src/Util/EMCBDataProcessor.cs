@@ -509,9 +509,9 @@ namespace EMCBDataHandler.Util
             // Write the container to file system
             using LogicalWriter writer = new LogicalWriter(filePath);
             // The container record is written before the observation, because a PQDIF file opens
-            // with its container.
+            // with its container; the observation is the file's last record.
             writer.Write(container);
-            writer.Write(observationRecord, false);
+            writer.Write(observationRecord, true);
 
             return;
         }
