@@ -140,23 +140,23 @@ namespace EMCBDataHandler
         }
 
         /// <summary>
-        /// Any console client that connects from a loopback address is disconnected right away, so
-        /// only remote endpoints keep a session.
+        /// Any console client that does not connect from a loopback address is disconnected right
+        /// away, so only clients on this machine keep a session.
         /// </summary>
         private void RemotingServer_ClientConnected(object sender, EventArgs<Guid> e)
         {
-            // remotingServer is used on the disconnect line, which is only reached when client is
-            // non-null, and that in turn requires remotingServer to be non-null.
             TcpServer remotingServer = m_serviceHelper.RemotingServer as TcpServer;
             TransportProvider<Socket> client = null;
 
             if (remotingServer is not null && remotingServer.TryGetClient(e.Argument, out TransportProvider<Socket> transportClient))
                 client = transportClient;
 
-            // IsLoopback is only evaluated when an address is present; if the client lookup
-            // failed, the chain yields no address and nothing is disconnected.
-            if (IPAddress.IsLoopback((client?.Provider.RemoteEndPoint as IPEndPoint)?.Address))
-                remotingServer.DisconnectOne(e.Argument);
+            // If the client lookup failed, the chain yields no address, and the client is
+            // disconnected as well.
+            IPAddress address = (client?.Provider.RemoteEndPoint as IPEndPoint)?.Address;
+
+            if (address is null || !IPAddress.IsLoopback(address))
+                remotingServer?.DisconnectOne(e.Argument);
         }
 
         /// <summary>

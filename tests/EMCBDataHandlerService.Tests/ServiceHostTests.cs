@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using EMCBDataHandler.Web.API.Tests;
@@ -69,16 +71,27 @@ namespace EMCBDataHandler.Service.Tests
         }
 
         [Fact]
-        public async Task LoopbackClientOfTheRemotingPortIsDisconnected()
+        public async Task RemotingPortKeepsLoopbackClientsAndDisconnectsOthers()
         {
+            // This machine's own address on a network, which is not a loopback address.
+            IPAddress other = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up)
+                .SelectMany(adapter => adapter.GetIPProperties().UnicastAddresses)
+                .Select(unicast => unicast.Address)
+                .First(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address));
+
             await m_service.StartAsync();
 
-            using (TcpClient client = new TcpClient())
+            using (TcpClient local = new TcpClient())
+            using (TcpClient remote = new TcpClient())
             {
-                await client.ConnectAsync(IPAddress.Loopback, m_service.RemotingPort);
-                client.ReceiveTimeout = 10000;
+                await local.ConnectAsync(IPAddress.Loopback, m_service.RemotingPort);
+                await remote.ConnectAsync(other, m_service.RemotingPort);
+                local.ReceiveTimeout = 2000;
+                remote.ReceiveTimeout = 10000;
 
-                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));
+                Assert.Throws<IOException>(() => local.GetStream().Read(new byte[1], 0, 1));
             }
         }
 
