@@ -73,7 +73,7 @@ namespace EMCBDataHandler.Tests
 
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             Assert.StartsWith("https://login.microsoft.com/tenant-1/oauth2/v2.0/authorize?", response.Headers.Location.ToString());
-            Assert.EndsWith("&login_hint=user@example.com", response.Headers.Location.ToString());
+            Assert.EndsWith("&login_hint=user%40example.com", response.Headers.Location.ToString());
         }
 
         [Fact]
@@ -87,7 +87,7 @@ namespace EMCBDataHandler.Tests
             HttpResponseMessage succeeded = await site.Client.PostAsync("/Authorize", Form("id_token", "t"));
 
             Assert.Equal(HttpStatusCode.TemporaryRedirect, signInReturn.StatusCode);
-            Assert.EndsWith("/Authorize", signInReturn.Headers.Location.ToString());
+            Assert.Equal("/Authorize", signInReturn.Headers.Location.ToString());
             Assert.Equal(HttpStatusCode.BadRequest, failed.StatusCode);
             Assert.Contains("access_denied", await failed.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.Redirect, succeeded.StatusCode);

@@ -71,8 +71,8 @@ namespace EMCBDataHandler.Admin
                 endpoints.MapPost("auth/openid/return", (HttpContext context) =>
                 {
                     // The 307 status replaces the 302 set by Redirect, so the client repeats the
-                    // POST with its body to the authorization page.
-                    context.Response.Redirect("https://localhost:5001/Authorize");
+                    // POST with its body to this site's authorization page.
+                    context.Response.Redirect($"{context.Request.PathBase}/Authorize");
                     context.Response.StatusCode = 307;
                     return Task.CompletedTask;
                 });

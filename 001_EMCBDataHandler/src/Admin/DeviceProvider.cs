@@ -40,8 +40,8 @@ namespace EMCBDataHandler.Admin
             {
                 async Task<IEnumerable<Device>> GetDevices()
                 {
-                    // Any failure for one account yields no devices for it, so one bad credential
-                    // never ends the whole stream.
+                    // Any failure for one account is reported and yields no devices for it, so one
+                    // bad credential never ends the whole stream.
                     try
                     {
                         string subscriptionKey = await Configurator.GetEatonDeveloperSubscriptionKeyAsync();
@@ -51,8 +51,9 @@ namespace EMCBDataHandler.Admin
                         AccessToken accessToken = await AccessToken.CreateAsync(tokenURL, clientID, clientSecret, userID, password);
                         return await query.GetDevicesAsync(accessToken);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Console.WriteLine($"DeviceProvider: devices of credential \"{customerCredential.Name}\" could not be read: {ex.Message}");
                         return Enumerable.Empty<Device>();
                     }
                 }

@@ -82,8 +82,8 @@ namespace EMCBDataHandler.Pages
 
             var tenantID = await Configurator.GetAzureTenantIDAsync();
             var clientID = await Configurator.GetAzureClientIDAsync();
-            // The nonce is a new GUID on every request. login_hint is put into the URL without URL
-            // encoding.
+            // The nonce is a new GUID on every request. login_hint is URL encoded, so the user name
+            // stays one query parameter.
             var url = $"https://login.microsoft.com/{tenantID}/oauth2/v2.0/authorize" +
                 $"?client_id={clientID}" +
                 $"&response_type=id_token" +
@@ -91,7 +91,7 @@ namespace EMCBDataHandler.Pages
                 $"&response_mode=form_post" +
                 $"&scope=openid%20profile%20email" +
                 $"&nonce={Guid.NewGuid()}" +
-                $"&login_hint={username}";
+                $"&login_hint={Uri.EscapeDataString(username)}";
 
             // The result comes back as a form POST to the redirect_uri, matching
             // response_mode=form_post.

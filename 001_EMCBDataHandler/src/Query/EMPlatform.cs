@@ -52,7 +52,7 @@ namespace EMCBDataHandler.Query
             request.Headers.Add("Ocp-Apim-Subscription-Key", subscriptionKey);
 
             // Send response request
-            var response = await httpClient.SendAsync(request, cancellationToken);
+            using var response = await httpClient.SendAsync(request, cancellationToken);
 
             // Any status but 200 is an error, with the body kept in the message.
             if (response.StatusCode != HttpStatusCode.OK)
