@@ -42,14 +42,15 @@ namespace EMCBDataHandler.Web.API.Tests
             {
                 await m_client.SendAsync("PUT", path, "{}", secret: "not-the-secret"),
                 await m_client.SendAsync("PUT", path, "{}", apiKey: "key-unknown"),
-                await m_client.SendAsync("PUT", path, "{}", date: null),
+                await m_client.SendAsync("PUT", path, "{}", date: ""),
+                await m_client.SendAsync("PUT", path, "{}", date: DateTime.UtcNow.AddDays(-3).ToString("yyyyMMdd'T'HHmmss'Z'")),
                 await m_client.SendAsync("PUT", path, "{}", authorization: "Bearer key-1:" + signature),
                 await m_client.SendAsync("PUT", path, "{}", authorization: "EMCB key-1")
             };
 
             Assert.All(responses, response => Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode));
             Assert.Empty(m_recorder.Messages);
-            Assert.Equal(5, m_recorder.Log.Count);
+            Assert.Equal(6, m_recorder.Log.Count);
         }
 
         [Fact]

@@ -42,10 +42,12 @@ namespace EMCBDataHandler.Web.API.Tests
 
         /// <summary>
         /// Signs "METHOD\nContent-Type\nyyyyMMddTHHmmssZ\npath\n\nbody" with the secret, unless an
-        /// authorization header is given.
+        /// authorization header is given. The date is now unless one is given; "" sends none.
         /// </summary>
-        public Task<HttpResponseMessage> SendAsync(string method, string path, string body, string apiKey = "key-1", string secret = "secret-1", string date = "20240102T030405Z", string authorization = null)
+        public Task<HttpResponseMessage> SendAsync(string method, string path, string body, string apiKey = "key-1", string secret = "secret-1", string date = null, string authorization = null)
         {
+            date = date ?? DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
+
             HttpRequestMessage request = new HttpRequestMessage(new HttpMethod(method), URL.TrimEnd('/') + path)
             {
                 Content = new StringContent(body, Encoding.UTF8, "application/json")
@@ -53,7 +55,7 @@ namespace EMCBDataHandler.Web.API.Tests
 
             string payload = $"{method}\n{request.Content.Headers.ContentType}\n{date}\n{path}\n\n{body}";
 
-            if (date != null)
+            if (date != "")
                 request.Headers.TryAddWithoutValidation("Date", date);
 
             request.Headers.TryAddWithoutValidation("Authorization", authorization ?? $"EMCB {apiKey}:{Sign(payload, secret)}");

@@ -12,6 +12,10 @@ namespace EMCBDataHandler.Web.API.Authentication
 {
     public class AuthenticationMiddleware : OwinMiddleware
     {
+        // How far a request's Date may lie from the server's clock, so a captured request cannot
+        // be sent again later.
+        private static readonly TimeSpan MaximumClockSkew = TimeSpan.FromMinutes(15);
+
         public AuthenticationMiddleware(OwinMiddleware next, IEMCBAuthKeyProvider authKeyProvider) : base(next)
         {
             AuthKeyProvider = authKeyProvider;
@@ -54,12 +58,24 @@ namespace EMCBDataHandler.Web.API.Authentication
                 return false;
             }
 
-            var hmac = new HMACSHA256(secret);
             var payloadBytes = Encoding.UTF8.GetBytes(payload);
-            var computedHash = hmac.ComputeHash(payloadBytes);
+            byte[] computedHash;
 
-            if (!Convert.FromBase64String(signature).SequenceEqual(computedHash))
+            using (var hmac = new HMACSHA256(secret))
             {
+                computedHash = hmac.ComputeHash(payloadBytes);
+            }
+
+            try
+            {
+                if (!Convert.FromBase64String(signature).SequenceEqual(computedHash))
+                {
+                    return false;
+                }
+            }
+            catch (FormatException)
+            {
+                // A signature that is not Base64 matches nothing.
                 return false;
             }
 
@@ -81,6 +97,10 @@ namespace EMCBDataHandler.Web.API.Authentication
 
             DateTime dateValue;
             if (!DateTime.TryParse(dateString, out dateValue) && !DateTime.TryParseExact(dateString, "yyyyMMddTHHmmssK", null, System.Globalization.DateTimeStyles.None, out dateValue))
+            {
+                return null;
+            }
+            if ((DateTime.UtcNow - dateValue.ToUniversalTime()).Duration() > MaximumClockSkew)
             {
                 return null;
             }
