@@ -464,12 +464,12 @@ namespace EMCBDataHandler
                     ? value as DateTime? ?? DateTime.UtcNow
                     : DateTime.UtcNow;
 
-                string timestampStamp = $"{timestamp:yyyy-MM-dd}";
-                string timestampStemp = $"{timestamp:HHmmss}.txt";
+                string dayFolderName = $"{timestamp:yyyy-MM-dd}";
+                string fileName = $"{timestamp:HHmmss}.txt";
 
                 // This produces log/amqp/<yyyy-MM-dd>/<HHmmss>.txt, one folder per day.
-                string directory = Path.Combine("log", "amqp", timestampStamp);
-                string path = Path.Combine(directory, timestampStemp);
+                string directory = Path.Combine("log", "amqp", dayFolderName);
+                string path = Path.Combine(directory, fileName);
                 int attempt = 1;
 
                 Directory.CreateDirectory(directory);
@@ -489,8 +489,8 @@ namespace EMCBDataHandler
                         // When a name is taken, a counter is appended. For example, if 142305.txt
                         // exists, the next tries are "142305 (2).txt", then "142305 (3).txt", and
                         // so on.
-                        timestampStemp = $"{timestamp:HHmmss} ({++attempt}).txt";
-                        path = Path.Combine(directory, timestampStemp);
+                        fileName = $"{timestamp:HHmmss} ({++attempt}).txt";
+                        path = Path.Combine(directory, fileName);
                     }
                     catch
                     {

@@ -88,8 +88,7 @@ namespace EMCBDataHandler
         private static AMQPReader InitializeAMQPReader(Configurator configurator, AgentMap agentMap)
         {
             EMCBDataProcessor emcbDataProcessor = new EMCBDataProcessor(configurator, agentMap);
-            AMQPReader amqpReader = new AMQPReader(CreateSqliteConnection, configurator, emcbDataProcessor);
-            return amqpReader;
+            return new AMQPReader(CreateSqliteConnection, configurator, emcbDataProcessor);
         }
 
         private static IHost InitializeAdminHost(CredentialStore credentialStore, ConfigurationStore configurationStore)
@@ -101,8 +100,7 @@ namespace EMCBDataHandler
                 webBuilder.ConfigureAdmin(credentialStore, configurationStore);
             });
 
-            IHost host = builder.Build();
-            return host;
+            return builder.Build();
         }
         
         /// <summary>
@@ -111,16 +109,15 @@ namespace EMCBDataHandler
         /// </summary>
         private static SqliteConnection CreateSqliteConnection()
         {
-            string specialFolderURL = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string folderPath = Path.Combine(specialFolderURL, "EMCBDataHandler");
+            string commonDataFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string folderPath = Path.Combine(commonDataFolderPath, "EMCBDataHandler");
             
             Directory.CreateDirectory(folderPath);
             
             string filePath = Path.Combine(folderPath, "testsettings.db");
             string connectionString = "Data Source=" + filePath;
             
-            SqliteConnection connection = new SqliteConnection(connectionString);
-            return connection;
+            return new SqliteConnection(connectionString);
         }
     }
 }

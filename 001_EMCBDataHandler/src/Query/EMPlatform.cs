@@ -63,18 +63,18 @@ namespace EMCBDataHandler.Query
             var root = responseJson.RootElement;
             // The response root must be a JSON array; ToList consumes it before the JsonDocument
             // is disposed at the end of the method.
-            return root.EnumerateArray().Select(toDevice).ToList();
+            return root.EnumerateArray().Select(ToDevice).ToList();
         }
 
         // Converts the device element to a Device object.
-        internal static Device toDevice(JsonElement deviceElement)
+        internal static Device ToDevice(JsonElement deviceElement)
         {
             // idDevice and idAgent are required and GetProperty throws if either is missing;
             // deviceType and deviceSku are optional.
-            var IDElement = deviceElement.GetProperty("idDevice");
+            var idElement = deviceElement.GetProperty("idDevice");
             var agentIDElement = deviceElement.GetProperty("idAgent");
 
-            var ID = IDElement.GetString();
+            var id = idElement.GetString();
             var agentID = agentIDElement.GetString();
             // Default to empty rather than null when the optional fields are absent.
             var type = string.Empty;
@@ -86,7 +86,7 @@ namespace EMCBDataHandler.Query
             if (deviceElement.TryGetProperty("deviceSku", out JsonElement skuElement))
                 sku = skuElement.GetString();
 
-            return new Device(ID, agentID, type, sku);
+            return new Device(id, agentID, type, sku);
         }
     }
 }

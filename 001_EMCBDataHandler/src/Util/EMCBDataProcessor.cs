@@ -512,8 +512,6 @@ namespace EMCBDataHandler.Util
             // with its container; the observation is the file's last record.
             writer.Write(container);
             writer.Write(observationRecord, true);
-
-            return;
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ namespace EMCBDataHandler.Model.EMPlatform
     public class Device
     {
         /// <summary>
-        /// No argument checks; toDevice passes empty strings for a missing type or SKU, but id and
+        /// No argument checks; ToDevice passes empty strings for a missing type or SKU, but id and
         /// agentID may be null if the JSON holds null.
         /// </summary>
         public Device(string id, string agentID, string type, string sku)
