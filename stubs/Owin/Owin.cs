@@ -1,6 +1,6 @@
-// Stand-in for the members of the Owin, Microsoft.Owin and Microsoft.Owin.Hosting packages that parts
-// 001 and 002 call; those packages cannot be restored here. WebApp.Start serves each request through
-// System.Net.HttpListener: the request's method, path, headers and body go in, the middleware chain
+// Stand-in for the members of the Owin, Microsoft.Owin and Microsoft.Owin.Hosting packages that
+// EMCBDataHandler and EMCBDataHandlerWebAPI call; those packages cannot be restored here.
+// WebApp.Start serves each request through System.Net.HttpListener: the request's method, path, headers and body go in, the middleware chain
 // registered with app.Use runs in order, and its status, reason phrase and body come out. A request that
 // reaches the end of the chain gets 404, as OWIN does.
 using System;
