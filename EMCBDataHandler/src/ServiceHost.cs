@@ -52,9 +52,9 @@ namespace EMCBDataHandler
         {
             // Culture is set before InitializeComponent so that every thread created afterwards,
             // including OWIN and console threads, formats numbers and dates the same way.
-            EMCBDataHandlerSettings emcb = new EMCBDataHandlerSettings(ConfigurationFile.Current);
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CreateSpecificCulture(emcb.DefaultCulture);
-            CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CreateSpecificCulture(emcb.DefaultCulture);
+            EMCBDataHandlerSettings settings = new EMCBDataHandlerSettings(ConfigurationFile.Current);
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CreateSpecificCulture(settings.DefaultCulture);
+            CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CreateSpecificCulture(settings.DefaultCulture);
             InitializeComponent();
 
             // These handlers must be attached after InitializeComponent, because the service
